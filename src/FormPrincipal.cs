@@ -344,7 +344,7 @@ namespace RalnoRo
 
         private bool ValidarFirmaDigital(string payloadJson, string firmaRecibida) {
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(SECRET))) {
-                if (Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payloadJson))) != firmaRecibida) { MessageBox.Show("Firma digital inválida. Ticket denegado.", "Seguridad", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
+                if (BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payloadJson))).Replace("-", "") != firmaRecibida) { MessageBox.Show("Firma digital inválida. Ticket denegado.", "Seguridad", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
                 return true;
             }
         }
