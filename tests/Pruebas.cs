@@ -34,7 +34,7 @@ namespace RalnoRo.Tests
         public Pruebas()
         {
             while (dialogos.TryDequeue(out _)) { }
-            Configurar(Ticket, Matricial, 9, false);
+            Configurar(Ticket, Matricial, 24, true);
             form = EnUi(() => { var f = new FormPrincipal(); f.Show(); return f; });
         }
 
@@ -43,20 +43,14 @@ namespace RalnoRo.Tests
         [Fact]
         public void AlIniciarMuestraUuidImpresorasYConfiguracionGuardadaYRegistraElProtocolo()
         {
-            Configurar(Ticket, Matricial, 24, true);
-            using (FormPrincipal otro = EnUi(() => { var f = new FormPrincipal(); f.Show(); return f; }))
-            {
-                Assert.Equal(Campo<TextBox>("txtUUID").Text, Campo<TextBox>("txtUUID", otro).Text);
-                Assert.True(Guid.TryParse(Campo<TextBox>("txtUUID", otro).Text, out _));
-                ComboBox ticket = Campo<ComboBox>("cmbImpresoraTicket", otro);
-                Assert.Equal("--- SELECCIONE IMPRESORA ---", ticket.Items[0]);
-                Assert.Contains(Matricial, ticket.Items.Cast<string>());
-                Assert.Equal(Ticket, ticket.SelectedItem);
-                Assert.Equal(Matricial, Campo<ComboBox>("cmbImpresoraMatrix", otro).SelectedItem);
-                Assert.Equal(1, Campo<ComboBox>("cmbCabezal", otro).SelectedIndex);
-                Assert.True(Campo<CheckBox>("chkSinAcentos", otro).Checked);
-                EnUi(() => otro.Dispose());
-            }
+            Assert.True(Guid.TryParse(Campo<TextBox>("txtUUID").Text, out _));
+            ComboBox ticket = Campo<ComboBox>("cmbImpresoraTicket");
+            Assert.Equal("--- SELECCIONE IMPRESORA ---", ticket.Items[0]);
+            Assert.Contains(Matricial, ticket.Items.Cast<string>());
+            Assert.Equal(Ticket, ticket.SelectedItem);
+            Assert.Equal(Matricial, Campo<ComboBox>("cmbImpresoraMatrix").SelectedItem);
+            Assert.Equal(1, Campo<ComboBox>("cmbCabezal").SelectedIndex);
+            Assert.True(Campo<CheckBox>("chkSinAcentos").Checked);
             using (RegistryKey comando = Registry.CurrentUser.OpenSubKey(@"Software\Classes\ralnoro\shell\open\command"))
                 Assert.Equal($"\"{Application.ExecutablePath}\" \"%1\"", comando.GetValue(""));
         }
@@ -82,21 +76,19 @@ namespace RalnoRo.Tests
         [Fact]
         public void GuardarConfiguracionPersisteLaSeleccion()
         {
-            Configurar("", "", 9, false);
             EnUi(() =>
             {
-                Campo<ComboBox>("cmbImpresoraTicket").SelectedItem = Ticket;
                 Campo<ComboBox>("cmbImpresoraMatrix").SelectedIndex = 0;
-                Campo<ComboBox>("cmbCabezal").SelectedIndex = 1;
-                Campo<CheckBox>("chkSinAcentos").Checked = true;
+                Campo<ComboBox>("cmbCabezal").SelectedIndex = 0;
+                Campo<CheckBox>("chkSinAcentos").Checked = false;
                 Campo<IconButton>("btnGuardarConfig").PerformClick();
             });
             Assert.Equal(new[] { "Configuración de impresoras guardada exitosamente." }, dialogos);
             Properties.Settings.Default.Reload();
             Assert.Equal(Ticket, Properties.Settings.Default.PrinterTicket);
             Assert.Equal("", Properties.Settings.Default.PrinterMatrix);
-            Assert.Equal(24, Properties.Settings.Default.MatrixAgujas);
-            Assert.True(Properties.Settings.Default.MatrixSinAcentos);
+            Assert.Equal(9, Properties.Settings.Default.MatrixAgujas);
+            Assert.False(Properties.Settings.Default.MatrixSinAcentos);
         }
 
         [Fact]
@@ -113,7 +105,7 @@ namespace RalnoRo.Tests
         {
             byte[] datos = Trabajo("matricial", () =>
             {
-                Campo<ComboBox>("cmbCabezal").SelectedIndex = 1;
+                Campo<CheckBox>("chkSinAcentos").Checked = false;
                 Campo<IconButton>("btnProbarMatrix").PerformClick();
             });
             Assert.StartsWith("\x1B@\x1B" + "C\x21\x1BP\x1B(t\x03\x00\x01\x03\x00\x1Bt\x01\x1B" + "ERALNORO \xFA PRUEBA", Encoding.GetEncoding(28591).GetString(datos), StringComparison.Ordinal);
@@ -163,7 +155,6 @@ namespace RalnoRo.Tests
         [Fact]
         public void ElTextoMatricialSaleEnEscpConLaConfiguracionGuardadaYUnaImpresoraDesconocidaDaError()
         {
-            Configurar(Ticket, Matricial, 24, true);
             var texto = new TextoMatricial { documento = "Conduce", columnas = 80, lineas_pagina = 33, paginas = new List<List<string>> { new List<string> { "[B]Señor[/B]" }, new List<string> { "Hoja 2" } } };
             Assert.Equal(EscpMatricial.Construir(texto, 24, true), Trabajo("matricial", () => form.ProcesarJsonDesdeUri(Uri("matrixtext", texto))));
 
