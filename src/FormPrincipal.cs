@@ -61,7 +61,9 @@ namespace RalnoRo
         private Font fontBold;
         private Font fontTitle;
         private bool imprimiendo = false;
-        private const string SECRET = "CAMBIAR_SECRETO_HMAC";
+        private readonly string SECRET = Properties.Settings.Default.SecretoHmac;
+
+        private static readonly string[] OrigenesPermitidos = { "*://*.vendor-test.example", "*://*.vendor-intl.example", "*://vendor.example", "*://*.vendor.example" };
 
         private readonly ConcurrentQueue<FacturaQueueItem> colaImpresion = new ConcurrentQueue<FacturaQueueItem>();
         private readonly Dictionary<string, Image> logoCache = new Dictionary<string, Image>();
@@ -197,7 +199,7 @@ namespace RalnoRo
 
         private void BtnGuardarConfig_Click(object sender, EventArgs e) { string selTicket = cmbImpresoraTicket.SelectedIndex > 0 ? cmbImpresoraTicket.Text : ""; string selMatrix = cmbImpresoraMatrix.SelectedIndex > 0 ? cmbImpresoraMatrix.Text : ""; Properties.Settings.Default.PrinterTicket = selTicket; Properties.Settings.Default.PrinterMatrix = selMatrix; Properties.Settings.Default.MatrixAgujas = cmbCabezal.SelectedIndex == 1 ? 24 : 9; Properties.Settings.Default.MatrixSinAcentos = chkSinAcentos.Checked; Properties.Settings.Default.Save(); MessageBox.Show("Configuración de impresoras guardada exitosamente.", "RalnoRo", MessageBoxButtons.OK, MessageBoxIcon.Information); }
 
-        private void EjecutarPruebaImpresion(string nombreImpresora, string tipoPrueba) { if (string.IsNullOrWhiteSpace(nombreImpresora) || nombreImpresora.StartsWith("---")) { MessageBox.Show("Seleccione una impresora válida en el menú desplegable.", "Atención", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } PrintDocument doc = new PrintDocument(); doc.PrinterSettings.PrinterName = nombreImpresora; doc.PrintPage += (s, ev) => { Graphics g = ev.Graphics; g.DrawString(tipoPrueba, fontTitle, Brushes.Black, 10, 10); g.DrawString("RalnoRo Bridge Engine V2.6", fontNormal, Brushes.Black, 10, 40); g.DrawString($"UUID: {txtUUID.Text}", new Font("Consolas", 8), Brushes.Black, 10, 60); g.DrawString($"Fecha: {DateTime.Now.ToString("g")}", fontNormal, Brushes.Black, 10, 80); g.DrawString("----------------------------------------", fontNormal, Brushes.Black, 10, 100); g.DrawString("ESTADO: ENRUTAMIENTO EXITOSO", fontBold, Brushes.Black, 10, 120); }; try { doc.Print(); } catch (Exception ex) { MessageBox.Show($"Error enviando al Spooler: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); } }
+        private void EjecutarPruebaImpresion(string nombreImpresora, string tipoPrueba) { if (string.IsNullOrWhiteSpace(nombreImpresora) || nombreImpresora.StartsWith("---")) { MessageBox.Show("Seleccione una impresora válida en el menú desplegable.", "Atención", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } using (PrintDocument doc = new PrintDocument()) { doc.PrinterSettings.PrinterName = nombreImpresora; doc.PrintPage += (s, ev) => { Graphics g = ev.Graphics; g.DrawString(tipoPrueba, fontTitle, Brushes.Black, 10, 10); g.DrawString("RalnoRo Bridge Engine V2.6", fontNormal, Brushes.Black, 10, 40); using (Font fConsolas = new Font("Consolas", 8)) g.DrawString($"UUID: {txtUUID.Text}", fConsolas, Brushes.Black, 10, 60); g.DrawString($"Fecha: {DateTime.Now.ToString("g")}", fontNormal, Brushes.Black, 10, 80); g.DrawString("----------------------------------------", fontNormal, Brushes.Black, 10, 100); g.DrawString("ESTADO: ENRUTAMIENTO EXITOSO", fontBold, Brushes.Black, 10, 120); }; try { doc.Print(); } catch (Exception ex) { MessageBox.Show($"Error enviando al Spooler: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); } } }
 
         /// <summary>
         /// Imprime una página matricial de prueba (texto y gráficos en ESC/P), independiente de Windows GDI.
@@ -252,7 +254,7 @@ namespace RalnoRo
                 string[] browserPaths = { @"SOFTWARE\Policies\Google\Chrome\URLAllowlist", @"SOFTWARE\Policies\Microsoft\Edge\URLAllowlist" };
                 foreach (var path in browserPaths) { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path)) { key?.SetValue("1", "ralnoro://*"); } }
                 string[] prefs = { @"SOFTWARE\Policies\Google\Chrome\AutoLaunchProtocolsFromOrigins", @"SOFTWARE\Policies\Microsoft\Edge\AutoLaunchProtocolsFromOrigins" };
-                foreach (var path in prefs) { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path + @"\1")) { if (key != null) { key.SetValue("protocol", "ralnoro"); key.SetValue("allowed_origins", new string[] { "*://*.vendor-test.example", "*://*.vendor-intl.example", "*://vendor.example", "*://*.vendor.example" }, RegistryValueKind.MultiString); } } }
+                foreach (var path in prefs) { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path + @"\1")) { if (key != null) { key.SetValue("protocol", "ralnoro"); key.SetValue("allowed_origins", OrigenesPermitidos, RegistryValueKind.MultiString); } } }
             }
             catch { }
         }
@@ -268,14 +270,14 @@ namespace RalnoRo
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { this.BeginInvoke(new Action(() => notifyIcon1.ShowBalloonTip(3000, "RalnoRo", "No se pudo iniciar el servidor de descubrimiento: " + ex.Message, ToolTipIcon.Warning))); }
         }
 
         private void ResponderPeticionHTTP(HttpListenerContext context) {
             try {
                 HttpListenerResponse response = context.Response;
                 string allowedOrigin = context.Request.Headers["Origin"] ?? "*";
-                response.AppendHeader("Access-Control-Allow-Origin", allowedOrigin);
+                if (allowedOrigin == "*" || OrigenPermitido(allowedOrigin)) response.AppendHeader("Access-Control-Allow-Origin", allowedOrigin);
                 response.AppendHeader("Access-Control-Allow-Methods", "GET, OPTIONS");
                 response.AppendHeader("Access-Control-Allow-Headers", "Content-Type");
                 if (context.Request.HttpMethod == "OPTIONS") { response.StatusCode = 200; response.Close(); return; }
@@ -291,6 +293,8 @@ namespace RalnoRo
             }
             catch { }
         }
+
+        private static bool OrigenPermitido(string origen) => Uri.TryCreate(origen, UriKind.Absolute, out Uri uri) && Array.Exists(OrigenesPermitidos, patron => { string host = patron.Substring("*://".Length); return host.StartsWith("*.") ? uri.Host.EndsWith(host.Substring(1), StringComparison.OrdinalIgnoreCase) : uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase); });
 
         public void ProcesarJsonDesdeUri(string rawUri) {
             try {
@@ -344,7 +348,7 @@ namespace RalnoRo
 
         private bool ValidarFirmaDigital(string payloadJson, string firmaRecibida) {
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(SECRET))) {
-                if (BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payloadJson))).Replace("-", "") != firmaRecibida) { MessageBox.Show("Firma digital inválida. Ticket denegado.", "Seguridad", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
+                if (string.IsNullOrEmpty(SECRET) || BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payloadJson))).Replace("-", "") != firmaRecibida) { MessageBox.Show("Firma digital inválida. Ticket denegado.", "Seguridad", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
                 return true;
             }
         }
@@ -479,25 +483,27 @@ namespace RalnoRo
         }
 
         private void GenerarMotorGraficoFactura(Graphics g, FacturaFiscal factura, bool esMatricial) {
-            Font fTitulo = new Font("Courier New", esMatricial ? 12 : 10, FontStyle.Bold), fNormal = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Regular), fBold = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Bold);
-            int y = esMatricial ? 20 : 10, x = esMatricial ? 15 : 5, ancho = esMatricial ? 65 : 32;
-            var totales = new Dictionary<string, decimal> { { "subtotal", factura.subtotal }, { "itbis", factura.itbis }, { "total", factura.total } };
+            using (Font fTitulo = new Font("Courier New", esMatricial ? 12 : 10, FontStyle.Bold), fNormal = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Regular), fBold = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Bold)) {
+                int y = esMatricial ? 20 : 10, x = esMatricial ? 15 : 5, ancho = esMatricial ? 65 : 32;
+                var totales = new Dictionary<string, decimal> { { "subtotal", factura.subtotal }, { "itbis", factura.itbis }, { "total", factura.total } };
 
-            List<LayoutBlock> layoutBlocks = factura.layout != null && factura.layout.Count > 0 ? factura.layout : DefaultLayoutTicket();
+                List<LayoutBlock> layoutBlocks = factura.layout != null && factura.layout.Count > 0 ? factura.layout : DefaultLayoutTicket(factura);
 
-            ProcesarRenderizadoDeBloques(g, layoutBlocks, totales, null, factura, fTitulo, fNormal, fBold, ancho, x, ref y, esMatricial);
+                ProcesarRenderizadoDeBloques(g, layoutBlocks, totales, null, factura, fTitulo, fNormal, fBold, ancho, x, ref y, esMatricial);
+            }
         }
 
         private void GenerarMotorGraficoReporte(Graphics g, ReporteGeneral reporte, bool esMatricial) {
-            Font fTitulo = new Font("Courier New", esMatricial ? 12 : 10, FontStyle.Bold), fNormal = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Regular), fBold = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Bold);
-            int y = 10, x = 5, ancho = esMatricial ? 65 : 32;
+            using (Font fTitulo = new Font("Courier New", esMatricial ? 12 : 10, FontStyle.Bold), fNormal = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Regular), fBold = new Font("Courier New", esMatricial ? 10 : 9, FontStyle.Bold)) {
+                int y = 10, x = 5, ancho = esMatricial ? 65 : 32;
 
-            if (reporte.layout != null && reporte.layout.Count > 0) {
-                var totales = new Dictionary<string, decimal> { { "subtotal", reporte.subtotal }, { "itbis", reporte.itbis }, { "total", reporte.total } };
-                FacturaFiscal dummyFactura = new FacturaFiscal { subtotal = reporte.subtotal, itbis = reporte.itbis, total = reporte.total };
-                ProcesarRenderizadoDeBloques(g, reporte.layout, totales, reporte.formas_pago, dummyFactura, fTitulo, fNormal, fBold, ancho, x, ref y, esMatricial);
-            } else {
-                g.DrawString("REPORTE FISCAL", fTitulo, Brushes.Black, x, y);
+                if (reporte.layout != null && reporte.layout.Count > 0) {
+                    var totales = new Dictionary<string, decimal> { { "subtotal", reporte.subtotal }, { "itbis", reporte.itbis }, { "total", reporte.total } };
+                    FacturaFiscal dummyFactura = new FacturaFiscal { subtotal = reporte.subtotal, itbis = reporte.itbis, total = reporte.total };
+                    ProcesarRenderizadoDeBloques(g, reporte.layout, totales, reporte.formas_pago, dummyFactura, fTitulo, fNormal, fBold, ancho, x, ref y, esMatricial);
+                } else {
+                    g.DrawString("REPORTE FISCAL", fTitulo, Brushes.Black, x, y);
+                }
             }
         }
 
@@ -637,7 +643,7 @@ namespace RalnoRo
             }
         }
 
-        private List<LayoutBlock> DefaultLayoutTicket() => new List<LayoutBlock> { new LayoutBlock { type = "header", value = "DOCUMENTO FISCAL" }, new LayoutBlock { type = "divider", value = "-" }, new LayoutBlock { type = "field", label = "NCF", value = "", bold = true }, new LayoutBlock { type = "items_table" }, new LayoutBlock { type = "total", label = "TOTAL", key = "total", bold = true } };
+        private List<LayoutBlock> DefaultLayoutTicket(FacturaFiscal factura) => new List<LayoutBlock> { new LayoutBlock { type = "header", value = "DOCUMENTO FISCAL" }, new LayoutBlock { type = "divider", value = "-" }, new LayoutBlock { type = "field", label = "NCF", value = factura.ncf, bold = true }, new LayoutBlock { type = "items_table" }, new LayoutBlock { type = "total", label = "TOTAL", key = "total", bold = true } };
 
         private void CentrarTexto(Graphics g, string texto, Font fuente, int ancho, int x, ref int y) { string line = texto.Length > ancho ? texto.Substring(0, ancho) : texto; string pad = new string(' ', Math.Max(0, (ancho - line.Length) / 2)); g.DrawString(pad + line, fuente, Brushes.Black, x, y); y += fuente.Height + 2; }
         private void AlinearDerecha(Graphics g, string texto, Font fuente, int ancho, int x, ref int y) { g.DrawString(texto.PadLeft(ancho), fuente, Brushes.Black, x, y); y += fuente.Height + 2; }

@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -25,7 +26,7 @@ namespace RalnoRo.Tests
     /// </summary>
     public class Pruebas : IDisposable
     {
-        private const string Ticket = "RalnoRo-Ticket", Matricial = "RalnoRo-Matricial";
+        private const string Ticket = "RalnoRo-Ticket", Matricial = "RalnoRo-Matricial", Clave = "clave de esta instalación";
         private static readonly string Spool = Environment.GetEnvironmentVariable("RALNORO_SPOOL") ?? "/tmp/ralnoro-spool";
         private static readonly ConcurrentQueue<string> dialogos = new ConcurrentQueue<string>();
         private static readonly Control ui = IniciarHiloUi();
@@ -35,6 +36,7 @@ namespace RalnoRo.Tests
         {
             while (dialogos.TryDequeue(out _)) { }
             Configurar(Ticket, Matricial, 24, true);
+            Properties.Settings.Default["SecretoHmac"] = Clave;
             form = EnUi(() => { var f = new FormPrincipal(); f.Show(); return f; });
         }
 
@@ -66,10 +68,14 @@ namespace RalnoRo.Tests
                 Assert.Equal(Campo<TextBox>("txtUUID").Text, JsonDocument.Parse(json).RootElement.GetProperty("uuid").GetString());
 
                 var opciones = new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:8088/ralnoro/");
-                opciones.Headers.Add("Origin", "https://app.example");
+                opciones.Headers.Add("Origin", "https://app.vendor.example");
                 HttpResponseMessage respuesta = cliente.SendAsync(opciones).Result;
                 Assert.Equal(200, (int)respuesta.StatusCode);
-                Assert.Equal("https://app.example", respuesta.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.Equal("https://app.vendor.example", respuesta.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+                var ajena = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:8088/ralnoro/");
+                ajena.Headers.Add("Origin", "https://app.example");
+                Assert.False(cliente.SendAsync(ajena).Result.Headers.Contains("Access-Control-Allow-Origin"));
             }
         }
 
@@ -150,6 +156,10 @@ namespace RalnoRo.Tests
             Assert.Contains("/ImageMatrix", ticket);
             Assert.StartsWith("%!PS", Encoding.ASCII.GetString(Trabajo("matricial", () => form.ProcesarJsonDesdeUri(Uri("matrix", factura)))));
             Assert.Empty(dialogos);
+
+            factura.layout = null;   // el diseño por omisión lleva el NCF
+            ticket = Encoding.ASCII.GetString(Trabajo("ticket", () => form.ProcesarJsonDesdeUri(Uri("print", factura))));
+            Assert.Contains("(NCF: E310000000001)", Regex.Replace(ticket, @"\)\s*-?\d+\s*\(", ""));
         }
 
         [Fact]
@@ -178,7 +188,7 @@ namespace RalnoRo.Tests
         [Fact]
         public void UnaFirmaInvalidaNoImprime()
         {
-            Assert.Null(Trabajo("ticket", () => form.ProcesarJsonDesdeUri(Uri("print", new FacturaFiscal(), "otra clave")), 3));
+            Assert.Null(Trabajo("ticket", () => form.ProcesarJsonDesdeUri(Uri("print", new FacturaFiscal(), "CAMBIAR_SECRETO_HMAC")), 3));
             Assert.Equal(new[] { "Firma digital inválida. Ticket denegado." }, dialogos);
         }
 
@@ -198,7 +208,7 @@ namespace RalnoRo.Tests
             Properties.Settings.Default.MatrixSinAcentos = sinAcentos;
         }
 
-        private static string Uri(string comando, object documento, string clave = "CAMBIAR_SECRETO_HMAC")
+        private static string Uri(string comando, object documento, string clave = Clave)
         {
             string json = JsonSerializer.Serialize(documento);
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(clave)))

@@ -43,5 +43,11 @@ namespace RalnoRo.Properties {
             get { return ((bool)(this["MatrixSinAcentos"])); }
             set { this["MatrixSinAcentos"] = value; }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SecretoHmac {
+            get { return ((string)(this["SecretoHmac"])); }
+        }
     }
 }
