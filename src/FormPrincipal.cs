@@ -386,9 +386,8 @@ namespace RalnoRo
             PrintDocument printDoc = new PrintDocument();
             printDoc.PrinterSettings.PrinterName = impresoraDestino;
             printDoc.PrintPage += (s, e) => {
-                bool usarMatricial = item.EsMatricial;
-                if (item.EsReporte) GenerarMotorGraficoReporte(e.Graphics, item.Reporte, usarMatricial);
-                else GenerarMotorGraficoFactura(e.Graphics, item.Factura, usarMatricial);
+                if (item.EsReporte) GenerarMotorGraficoReporte(e.Graphics, item.Reporte, item.EsMatricial);
+                else GenerarMotorGraficoFactura(e.Graphics, item.Factura, item.EsMatricial);
             };
             try { printDoc.Print(); } catch (Exception ex) { MessageBox.Show($"Error físico de cola: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
@@ -634,7 +633,7 @@ namespace RalnoRo
                         var key = bloque.key ?? "";
                         if (!totales.ContainsKey(key)) break;
                         string label = !string.IsNullOrWhiteSpace(bloque.label) ? bloque.label : key.ToUpper();
-                        AlinearDerecha(g, label + ": " + totales[key].ToString("N2"), bloque.bold ? fBold : fNormal, ancho, x, ref y);
+                        AlinearDerecha(g, label + ": " + totales[key].ToString("N2"), fuente, ancho, x, ref y);
                         break;
                     case "footer":
                         if (!string.IsNullOrWhiteSpace(bloque.value)) CentrarTexto(g, bloque.value, fuente, ancho, x, ref y);
