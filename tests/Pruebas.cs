@@ -233,7 +233,7 @@ namespace RalnoRo.Tests
             return null;
         }
 
-        private T Campo<T>(string nombre, FormPrincipal de = null) => (T)typeof(FormPrincipal).GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(de ?? form);
+        private T Campo<T>(string nombre) => (T)typeof(FormPrincipal).GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
         private static T EnUi<T>(Func<T> funcion) => (T)ui.Invoke(funcion);
         private static void EnUi(Action accion) => ui.Invoke(accion);
